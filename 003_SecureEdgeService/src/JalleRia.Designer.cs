@@ -1,0 +1,25 @@
+using System.ComponentModel;
+
+namespace SecureEdgeService
+{
+    partial class JalleRia
+    {
+        /// <summary>
+        /// Required designer variable.
+        /// </summary>
+        private IContainer components = null;
+
+        #region Component Designer generated code
+
+        /// <summary>
+        ///  Required method for Designer support - do not modify
+        ///  the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            ServiceName = "JalleRia";
+        }
+
+        #endregion
+    }
+}
