@@ -231,7 +231,7 @@ namespace SecureEdge.Service
                     settingsService.OAuthDomain = checkInResponse.Config.OidcInfo.Domain;
                     settingsService.OAuthRedirectUrl = checkInResponse.Config.OidcInfo.RedirectUrl;
                 }
-                if ((checkInResponse.Status == "ready" || checkInResponse.Status == "approval_pending" || checkInResponse.Status == "pair_rejected") && state >= ISettingsService.ConfigurationState.Configured)
+                if ((checkInResponse.Status == "ready" || checkInResponse.Status == "approval_pending" || checkInResponse.Status == "pair_rejected") && state >= ISettingsService.ConfigurationState.Pending)
                 {
                     if (state == ISettingsService.ConfigurationState.Configured && checkInResponse.Status != "ready")
                     {
@@ -304,7 +304,7 @@ namespace SecureEdge.Service
 
         public async Task PerformServiceCheckIn()
         {
-            var resultString = await SendMessageToServiceAndGetReply(RequestMessageOperation.CheckState);
+            var resultString = await SendMessageToServiceAndGetReply(RequestMessageOperation.IsConnected);
             var receivedConnectionState = resultFromServiceStatusString(resultString) == ISecureEdgeService.Result.Success ? ISecureEdgeService.ConnectionState.Connected : ISecureEdgeService.ConnectionState.Disconnected;
             if (connectionState == ISecureEdgeService.ConnectionState.Connected && receivedConnectionState == ISecureEdgeService.ConnectionState.Disconnected)
             {
@@ -425,7 +425,7 @@ namespace SecureEdge.Service
         {
             try
             {
-                var replyMsg = await SendMessageToServiceAndGetReply(RequestMessageOperation.StartWireGuardTunnelPipe);
+                var replyMsg = await SendMessageToServiceAndGetReply(RequestMessageOperation.StartWireGuardTunnelServicePipe);
                 Log.Information($"Service sent {replyMsg} status message while attempting to start the WireGuard named pipe");
             }
             catch(Exception e)
@@ -439,7 +439,7 @@ namespace SecureEdge.Service
             var messageFromServer = "";
             try
             {
-                messageFromServer = await SendMessageToServiceAndGetReply(RequestMessageOperation.VerifyWireGuardTunnelPipeReady);
+                messageFromServer = await SendMessageToServiceAndGetReply(RequestMessageOperation.LocalStatisticsCheck);
             }
             catch (Exception e)
             {
@@ -473,7 +473,7 @@ namespace SecureEdge.Service
         {
             switch (serviceStatusString)
             {
-                case "Success":
+                case "Connected":
                     return ISecureEdgeService.Result.Success;
                 case "ConnectionLimitFailure":
                     return ISecureEdgeService.Result.ConnectionLimit;
@@ -1086,7 +1086,7 @@ namespace SecureEdge.Service
             if (status == "pair_rejected")
             {
                 settingsService.IsRejected = true;
-                settingsService.RejectReason = softClientConfigStatus == "Rejected" ? ISettingsService.RejectionReason.LocalPolicy : ISettingsService.RejectionReason.AccessDenied;
+                settingsService.RejectReason = softClientConfigStatus == "Rejected" ? ISettingsService.RejectionReason.Safecheck : ISettingsService.RejectionReason.Admin;
             }
             else
             {

@@ -1,4 +1,4 @@
-using CalbeRixShared;
+using SecureEdgeShared;
 
 namespace SecureEdge.UI
 {

@@ -1,5 +1,5 @@
-using CalbeRixShared;
-using CalbeRixShared.Logging;
+using SecureEdgeShared;
+using SecureEdgeShared.Logging;
 using IdentityModel.OidcClient;
 using System.Windows;
 

@@ -1,5 +1,4 @@
-using CalbeRixShared.Identity;
-using CalbeRixShared.Logging;
+using SecureEdgeShared.Logging;
 using IdentityModel.OidcClient;
 using System.Web;
 using System.Windows;

@@ -1,4 +1,4 @@
-using CalbeRixShared.Logging;
+using SecureEdgeShared.Logging;
 
 namespace SecureEdge.UI
 {

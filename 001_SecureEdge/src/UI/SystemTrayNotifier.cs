@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using Hardcodet.Wpf.TaskbarNotification;
-using Microsoft.Extensions.Configuration;
 
 namespace SecureEdge.UI
 {

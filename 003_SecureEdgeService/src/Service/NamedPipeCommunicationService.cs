@@ -80,11 +80,19 @@ namespace SecureEdgeService.Service
 
             // Needed to allow non-service processes to connect to the pipe
             PipeSecurity pipeSecurity = new PipeSecurity();
-            var authenticatedUserSid = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-            pipeSecurity.AddAccessRule(new PipeAccessRule(authenticatedUserSid,
-                PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,
-                PipeAccessRights.FullControl, AccessControlType.Allow));
+            try
+            {
+                var authenticatedUserSid = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
+                pipeSecurity.AddAccessRule(new PipeAccessRule(authenticatedUserSid,
+                    PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,
+                    PipeAccessRights.FullControl, AccessControlType.Allow));
+            }
+            catch (NotImplementedException)
+            {
+                // Mono has no Windows user identities: the pipe opens without access rules there
+                eventLog.WriteEntry("Pipe access rules are not supported on this platform", EventLogEntryType.Warning);
+            }
 
             // Notice that we provide the pipesecurity etc to the namedpipeserverstream constructor
             namedPipeServerStream = New(pipeName,
@@ -137,8 +145,8 @@ namespace SecureEdgeService.Service
                                         var response = await centralControllerService.Disconnect(communicationMessage.Config, communicationMessage.WireGuardPrivateKey);
                                         if (response.MessageType == ResponseMessageType.Connected)
                                         {
-                                            var connectResult = await centralControllerService.Connect(communicationMessage.Config, communicationMessage.WireGuardPrivateKey); ;
-                                            SendMessageViaNamedPipe(connectResult);
+                                            var updateConnectResult = await centralControllerService.Connect(communicationMessage.Config, communicationMessage.WireGuardPrivateKey); ;
+                                            SendMessageViaNamedPipe(updateConnectResult);
                                         }
                                         else
                                         {

@@ -1,0 +1,9 @@
+namespace SecureEdgeService.Service
+{
+    /**
+     * Serves the tray app's requests on the service's named pipe from the moment it is created
+     */
+    public interface INamedPipeCommunicationService
+    {
+    }
+}
