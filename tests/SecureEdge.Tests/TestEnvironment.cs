@@ -145,3 +145,55 @@ namespace SecureEdge.Tests
         }
     }
 }
+
+namespace SecureEdge.Tests
+{
+    /// <summary>
+    /// The built JalleRia service, run by mono-service with its EventLog in a folder of the run,
+    /// and stopped by its pid.
+    /// </summary>
+    public sealed class JalleRiaService : IDisposable
+    {
+        public const string PipeName = "82A9C428-7674-45D7-9B05-CD5E05B0485A";
+        private readonly string eventLogFolder = Path.Combine(TestEnvironment.Folder, "eventlog");
+        private readonly Process process;
+
+        public JalleRiaService()
+        {
+            // tests/SecureEdge.Tests/bin/<configuration>/<framework>/
+            var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
+            var folder = Path.Combine(TestEnvironment.RepositoryRoot, "003_SecureEdgeService", "bin", configuration, "net48");
+            var socket = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + PipeName);
+            var lockFile = Path.Combine(TestEnvironment.Folder, "JalleRia.lock");
+            File.Delete(socket);
+            File.Delete(lockFile);
+            var startInfo = new ProcessStartInfo("mono-service")
+            {
+                ArgumentList = { "--no-daemon", "-l:" + lockFile, "-d:" + folder, Path.Combine(folder, "SecureEdgeService.exe") },
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            startInfo.Environment["MONO_EVENTLOG_TYPE"] = "local:" + eventLogFolder;
+            process = Process.Start(startInfo);
+            process.OutputDataReceived += (sender, args) => { };
+            process.ErrorDataReceived += (sender, args) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            TestEnvironment.WaitFor(() => File.Exists(socket) || (process.HasExited ? throw new InvalidOperationException("mono-service exited") : false), "JalleRia's pipe");
+        }
+
+        public string EventLog()
+        {
+            var text = "";
+            foreach (var file in Directory.GetFiles(eventLogFolder, "*.log", SearchOption.AllDirectories))
+                text += File.ReadAllText(file) + "\n";
+            return text;
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+    }
+}
