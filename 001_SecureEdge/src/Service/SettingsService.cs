@@ -207,7 +207,7 @@ namespace SecureEdge.Service
             }
         }
 
-        public void ClearClientUuid() => Set<string>(null, (s, v) => s.ClientUuid = v);
+        public void ClearClientUuid() => Set<string>(null, (s, v) => s.ClientUuid = v, nameof(ClientUuid));
 
         public string OrganizationCode { get => stored.OrganizationCode; set => Set(value, (s, v) => s.OrganizationCode = v); }
         public string OAuthClientId { get => stored.OAuthClientId; set => Set(value, (s, v) => s.OAuthClientId = v); }
