@@ -101,5 +101,30 @@ namespace SecureEdgeService.Tests
             Assert.False(File.Exists(configFile));
             Assert.False(service.IsCoreDnsPluginRunning());
         }
+
+        [Theory]
+        [InlineData(typeof(WireGuardService), "005_SecureEdgeWireGuard", "tunnel")]
+        [InlineData(typeof(CoreDnsService), "002_SecureEdgeCoreDns", "coredns")]
+        public void EachServiceProgramHandsItsConfigFileToItsNativeHost(Type service, string folder, string host)
+        {
+            var configFile = Path.Combine(Path.GetTempPath(), host + "-test.conf");
+            File.WriteAllText(configFile, "[Interface]\nMTU = 1420\n");
+            // tests/SecureEdgeService.Tests/bin/<configuration>/net48 holds the tests; the programs stay in their own folders
+            var testFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            var program = Path.Combine(testFolder, "..", "..", "..", "..", "..", folder, "bin",
+                Path.GetFileName(Path.GetDirectoryName(testFolder)), "net48", service.Assembly.GetName().Name + ".exe");
+            var startInfo = new ProcessStartInfo("mono", $"\"{program}\" \"{configFile}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            startInfo.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+            var unused = eventLog.Value;
+
+            using (var process = Process.Start(startInfo))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                Assert.Contains($"{host} stand-in: running with config file {configFile}", output);
+                Assert.Contains($"{host} stand-in: MTU = 1420", output);
+            }
+        }
     }
 }
