@@ -107,6 +107,7 @@ namespace SecureEdgeService.Tests
         [InlineData(typeof(CoreDnsService), "002_SecureEdgeCoreDns", "coredns")]
         public void EachServiceProgramHandsItsConfigFileToItsNativeHost(Type service, string folder, string host)
         {
+            var unused = eventLog.Value; // sets MONO_EVENTLOG_TYPE, which the program inherits
             var configFile = Path.Combine(Path.GetTempPath(), host + "-test.conf");
             File.WriteAllText(configFile, "[Interface]\nMTU = 1420\n");
             // tests/SecureEdgeService.Tests/bin/<configuration>/net48 holds the tests; the programs stay in their own folders
@@ -114,8 +115,6 @@ namespace SecureEdgeService.Tests
             var program = Path.Combine(testFolder, "..", "..", "..", "..", "..", folder, "bin",
                 Path.GetFileName(Path.GetDirectoryName(testFolder)), "net48", service.Assembly.GetName().Name + ".exe");
             var startInfo = new ProcessStartInfo("mono", $"\"{program}\" \"{configFile}\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            startInfo.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
-            var unused = eventLog.Value;
 
             using (var process = Process.Start(startInfo))
             {
