@@ -43,18 +43,11 @@ namespace SecureEdge.ViewModel
     public abstract class BaseDialogViewModel : BaseViewModel
     {
         private string errorMessage;
-        private bool isBusy;
 
         public string ErrorMessage
         {
             get => errorMessage;
             protected set { errorMessage = value; OnPropertyChanged(nameof(ErrorMessage)); }
-        }
-
-        public bool IsBusy
-        {
-            get => isBusy;
-            protected set { isBusy = value; OnPropertyChanged(nameof(IsBusy)); }
         }
     }
 }

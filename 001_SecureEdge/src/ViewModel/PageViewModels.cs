@@ -42,7 +42,6 @@ namespace SecureEdge.ViewModel
                 ErrorMessage = "Please enter your organization code.";
                 return;
             }
-            IsBusy = true;
             ErrorMessage = null;
             secureEdgeService.AssociateWithOrganization(organizationCode);
             var result = await secureEdgeService.PerformAssociate();
@@ -52,7 +51,6 @@ namespace SecureEdge.ViewModel
                 secureEdgeService.ClearOrganizationAssociation();
                 ErrorMessage = result.ErrorMessage;
             }
-            IsBusy = false;
         }
     }
 
@@ -84,7 +82,6 @@ namespace SecureEdge.ViewModel
 
         private async System.Threading.Tasks.Task LogIn()
         {
-            IsBusy = true;
             ErrorMessage = null;
             try
             {
@@ -109,7 +106,6 @@ namespace SecureEdge.ViewModel
                 Log.Error(e, "Log in failed");
                 ErrorMessage = e.Message;
             }
-            IsBusy = false;
         }
 
         protected virtual System.Threading.Tasks.Task<ISecureEdgeService.Result> PerformPairing(string accessToken)
