@@ -3,7 +3,8 @@
 clients and can't be had here). It serves, over HTTPS on this machine and from in-memory state,
 the endpoints under {base path}{organization code}/ that SecureEdgeService calls:
   GET client_bootstrap, POST client (pair), POST client/status (check-in),
-  PUT client/keys (rekey), DELETE client/keys (log out).
+  PUT client/keys (rekey, and log in again), DELETE client/keys (log out: drops the device's
+  WireGuard public key and keeps its pairing, client key and secret).
 Signed requests carry "Authorization: key=...,timestamp=...,nonce=..." and a hex HMAC-SHA256
 "Signature" over the Authorization value, the request path and the body, keyed by the secret
 issued at pairing. A paired device stays approval_pending until told otherwise, by --approve or
@@ -135,8 +136,7 @@ class Handler(BaseHTTPRequestHandler):
                 if device["status"] == "needs_rekey":
                     device["status"] = "ready"
                 return self.send_json(200, answer(args, device))
-            key = next(k for k, d in devices.items() if d is device)
-            del devices[key]
+            device["public_key"] = None
             return self.send_json(200, {})
 
     def admin(self, action, query):

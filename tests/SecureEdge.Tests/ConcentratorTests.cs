@@ -120,23 +120,23 @@ namespace SecureEdge.Tests
         }
 
         [Fact]
-        public async Task LogOutForgetsTheDeviceSoThatItEndsUnassociated()
+        public async Task LogOutKeepsThePairingSoThatLoggingInAgainEndsConfiguredWithANewKey()
         {
             using var standIn = new ConcentratorStandIn(approve: true);
             await AssociateAndPair();
             Assert.Equal(ISettingsService.ConfigurationState.Configured, await CheckIn());
+            var firstPublicKey = settings.WireGuardPublicKey;
 
             Assert.True(await service.PerformLogOut());
 
             Assert.Equal(ISettingsService.ConfigurationState.Paired, settings.State);
             Assert.Null(settings.Config);
 
-            // The stand-in forgot the device, so logging in again finds it no longer paired
-            var result = await service.PerformReKey("access-token");
+            Assert.Same(ISecureEdgeService.Result.Success, await service.PerformReKey("new-access-token"));
 
-            Assert.Equal("client_not_paired", result.ErrorType);
-            Assert.Equal(ISettingsService.ConfigurationState.Unassociated, settings.State);
-            Assert.Null(settings.OrganizationCode);
+            Assert.Equal(ISettingsService.ConfigurationState.Configured, settings.State);
+            Assert.NotNull(settings.WireGuardPublicKey);
+            Assert.NotEqual(firstPublicKey, settings.WireGuardPublicKey);
         }
     }
 }
