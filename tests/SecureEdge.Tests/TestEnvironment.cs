@@ -57,6 +57,16 @@ namespace SecureEdge.Tests
             return text;
         }
 
+        /// <summary>Starts a process whose output is read and dropped, so that it never blocks on a full pipe.</summary>
+        public static Process Start(ProcessStartInfo startInfo)
+        {
+            startInfo.RedirectStandardOutput = startInfo.RedirectStandardError = true;
+            var process = Process.Start(startInfo);
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
         public static void WaitFor(Func<bool> condition, string what)
         {
             var stopwatch = Stopwatch.StartNew();
@@ -110,16 +120,10 @@ namespace SecureEdge.Tests
             var startInfo = new ProcessStartInfo("python3")
             {
                 ArgumentList = { script, "--cert", certFile, "--key", keyFile, "--org", OrganizationCode },
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
             };
             if (approve)
                 startInfo.ArgumentList.Add("--approve");
-            process = Process.Start(startInfo);
-            process.OutputDataReceived += (sender, args) => { };
-            process.ErrorDataReceived += (sender, args) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            process = TestEnvironment.Start(startInfo);
             TestEnvironment.WaitFor(() =>
             {
                 try { using (new TcpClient("localhost", 8443)) return true; }
@@ -144,10 +148,7 @@ namespace SecureEdge.Tests
             }
         }
     }
-}
 
-namespace SecureEdge.Tests
-{
     /// <summary>
     /// The built JalleRia service, run by mono-service with its EventLog in a folder of the run,
     /// and stopped by its pid.
@@ -170,15 +171,9 @@ namespace SecureEdge.Tests
             var startInfo = new ProcessStartInfo("mono-service")
             {
                 ArgumentList = { "--no-daemon", "-l:" + lockFile, "-d:" + folder, Path.Combine(folder, "SecureEdgeService.exe") },
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
             };
             startInfo.Environment["MONO_EVENTLOG_TYPE"] = "local:" + eventLogFolder;
-            process = Process.Start(startInfo);
-            process.OutputDataReceived += (sender, args) => { };
-            process.ErrorDataReceived += (sender, args) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            process = TestEnvironment.Start(startInfo);
             TestEnvironment.WaitFor(() => File.Exists(socket) || (process.HasExited ? throw new InvalidOperationException("mono-service exited") : false), "JalleRia's pipe");
         }
 
