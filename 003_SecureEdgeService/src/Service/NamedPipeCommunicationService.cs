@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -124,7 +126,7 @@ namespace SecureEdgeService.Service
                         if (!cancellationTokenSource.IsCancellationRequested)
                         {
 
-                            BinaryFormatter binaryFormatter = new BinaryFormatter();
+                            BinaryFormatter binaryFormatter = new BinaryFormatter() { Binder = new ClientRequestMessageBinder() };
                             var communicationMessage = (ClientRequestMessage)binaryFormatter.Deserialize(streamReader.BaseStream);
 
                             switch (communicationMessage.MessageType)
@@ -213,6 +215,29 @@ namespace SecureEdgeService.Service
             eventLog.WriteEntry("Cleaning pipe in preparation for restart");
             cancellationTokenSource.Cancel();
             streamReader.Close();
+        }
+
+        /**
+         * Lets the formatter create only the types that a client request is made of
+         */
+        private sealed class ClientRequestMessageBinder : SerializationBinder
+        {
+            private static readonly Type[] requestTypes =
+            {
+                typeof(ClientRequestMessage), typeof(RequestMessageOperation), typeof(WireGuardConfig), typeof(WireGuardInterface),
+                typeof(WireGuardPeer), typeof(AddressAndSubnetMask), typeof(Endpoint),
+                typeof(List<WireGuardPeer>), typeof(List<AddressAndSubnetMask>), typeof(List<string>)
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName);
+                if (Array.IndexOf(requestTypes, type) < 0)
+                {
+                    throw new SerializationException("Unexpected type in client request: " + typeName);
+                }
+                return type;
+            }
         }
     }
 }
