@@ -64,12 +64,37 @@ namespace Vanara.PInvoke
             private uint sin_zero1;
         }
 
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
+        public struct SOCKADDR_IN6
+        {
+            public ADDRESS_FAMILY sin6_family;
+            public ushort sin6_port;
+            public uint sin6_flowinfo;
+            private ulong sin6_addr0;
+            private ulong sin6_addr1;
+            public uint sin6_scope_id;
+
+            public SOCKADDR_IN6(byte[] v6Address, uint scopeId)
+            {
+                if (v6Address == null || v6Address.Length != 16)
+                    throw new ArgumentException("An IPv6 address has sixteen bytes", nameof(v6Address));
+                sin6_family = ADDRESS_FAMILY.AF_INET6;
+                sin6_port = 0;
+                sin6_flowinfo = 0;
+                sin6_addr0 = BitConverter.ToUInt64(v6Address, 0);
+                sin6_addr1 = BitConverter.ToUInt64(v6Address, 8);
+                sin6_scope_id = scopeId;
+            }
+        }
+
         /// <summary>The SOCKADDR_INET union: an IPv4 or IPv6 socket address, 28 bytes.</summary>
         [StructLayout(LayoutKind.Explicit, Size = 28)]
         public struct SOCKADDR_INET
         {
             [FieldOffset(0)]
             public SOCKADDR_IN Ipv4;
+            [FieldOffset(0)]
+            public SOCKADDR_IN6 Ipv6;
             [FieldOffset(0)]
             public ADDRESS_FAMILY si_family;
         }

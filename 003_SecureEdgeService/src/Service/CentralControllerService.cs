@@ -359,20 +359,31 @@ namespace SecureEdgeService.Service
                     foreach (var allowedIp in peer.AllowedIps)
                     {
                         var peerIpBytes = IPAddress.Parse(allowedIp.Ip).GetAddressBytes();
-                        SOCKADDR_IN allowedIpSocket = new SOCKADDR_IN
+                        SOCKADDR_INET allowedIpSocketAddress;
+                        var nextHop = gatewayInetSocket;
+                        if (peerIpBytes.Length == 16)
                         {
-                            sin_family = ADDRESS_FAMILY.AF_INET,
-                            sin_addr = new IN_ADDR(peerIpBytes)
-                        };
+                            // An IPv6 range has no IPv4 gateway: it goes on-link through the VPN interface, with the unspecified address as next hop
+                            allowedIpSocketAddress = new SOCKADDR_INET() { Ipv6 = new SOCKADDR_IN6(peerIpBytes, 0) };
+                            nextHop = new SOCKADDR_INET() { si_family = ADDRESS_FAMILY.AF_INET6 };
+                        }
+                        else
+                        {
+                            SOCKADDR_IN allowedIpSocket = new SOCKADDR_IN
+                            {
+                                sin_family = ADDRESS_FAMILY.AF_INET,
+                                sin_addr = new IN_ADDR(peerIpBytes)
+                            };
 
-                        var allowedIpSocketAddress = new SOCKADDR_INET()
-                        {
-                            Ipv4 = allowedIpSocket,
-                            si_family = ADDRESS_FAMILY.AF_INET
-                        };
+                            allowedIpSocketAddress = new SOCKADDR_INET()
+                            {
+                                Ipv4 = allowedIpSocket,
+                                si_family = ADDRESS_FAMILY.AF_INET
+                            };
+                        }
 
                         IP_ADDRESS_PREFIX ipAddressPrefix = new IP_ADDRESS_PREFIX(allowedIpSocketAddress, (byte)allowedIp.Mask);
-                        MIB_IPFORWARD_ROW2 forwardRow = new MIB_IPFORWARD_ROW2(ipAddressPrefix, gatewayInetSocket, interfaceLUID)
+                        MIB_IPFORWARD_ROW2 forwardRow = new MIB_IPFORWARD_ROW2(ipAddressPrefix, nextHop, interfaceLUID)
                         {
                             Metric = 1
                         };
