@@ -171,7 +171,7 @@ namespace SecureEdgeService.Service
                     var pipeName = $@"ProtectedPrefix\Administrators\WireGuard\{config.OrgCode}";
 
                     tunnelServiceNamedPipeClientStream = new NamedPipeClientStream(pipeName);
-                    await tunnelServiceNamedPipeClientStream.ConnectAsync();
+                    await tunnelServiceNamedPipeClientStream.ConnectAsync(2000); // 2000ms timeout
                     tunnelServiceNamedPipeStreamReader = new StreamReader(tunnelServiceNamedPipeClientStream);
                     resultMessage.MessageType = ResponseMessageType.Connected;
                 }
