@@ -63,7 +63,12 @@ namespace SecureEdgeWireGuard.Service
                 var servicePath = string.Format("\"{0}\" \"{1}\"", executingAssemblyPath, configFilePath);
 
                 var fileSecurity = new FileSecurity(configFilePath, AccessControlSections.Access | AccessControlSections.Owner | AccessControlSections.Group);
-                fileSecurity.SetOwner(new NTAccount(Environment.UserName));
+                var owner = new NTAccount(Environment.UserName);
+                fileSecurity.SetOwner(owner);
+                // The file holds the private key: only its owner, this service's account, may open it
+                fileSecurity.SetAccessRuleProtection(true, false);
+                fileSecurity.AddAccessRule(new FileSystemAccessRule(owner, FileSystemRights.FullControl, AccessControlType.Allow));
+                File.SetAccessControl(configFilePath, fileSecurity);
 
                 var result = await serviceManagerService.AddService(servicePath, serviceName, serviceDisplayName, "nsi", serviceDescription);
                 if (result != null && File.Exists(configFilePath))
