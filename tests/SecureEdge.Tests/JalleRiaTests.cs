@@ -35,10 +35,15 @@ namespace SecureEdge.Tests
             using var jalleRia = new JalleRiaService();
             using var standIn = new ConcentratorStandIn(approve: true);
             var service = new SecureEdgeService(await ConfiguredAndInstalled());
-            ISecureEdgeService.ConnectionStateChangedArgs changed = null;
-            service.ConnectionStateChanged += (sender, args) => changed ??= args;
             Assert.Equal(ISecureEdgeService.ConnectionState.Connected, service.GetConnectionState());
 
+            // JalleRia can't remove the tunnel service here: it rolls back and answers Disconnected
+            Assert.Same(ISecureEdgeService.Result.UnknownFailure, await service.Disconnect(false));
+            Assert.Equal(ISecureEdgeService.ConnectionState.Connected, service.GetConnectionState());
+            Assert.Contains("Service sent Disconnected status message when attempting to disconnect", TestEnvironment.TrayLog());
+
+            ISecureEdgeService.ConnectionStateChangedArgs changed = null;
+            service.ConnectionStateChanged += (sender, args) => changed ??= args;
             await service.PerformServiceCheckIn();
 
             Assert.Equal(ISecureEdgeService.ConnectionState.Disconnected, changed.State);
@@ -51,6 +56,25 @@ namespace SecureEdge.Tests
             Assert.Contains("Service sent Disconnected status message when attempting to connect", TestEnvironment.TrayLog());
             Assert.Contains("Connect message received", jalleRia.EventLog());
             Assert.Contains("Failed to add CoreDNS Plug-in", jalleRia.EventLog());
+        }
+
+        [Fact]
+        public async Task WithNoServiceOnThePipeConnectAndDisconnectFailAndLeaveTheStateAsItWas()
+        {
+            using var standIn = new ConcentratorStandIn(approve: true);
+            var settings = await ConfiguredAndInstalled();
+            var service = new SecureEdgeService(settings);
+
+            Assert.Same(ISecureEdgeService.Result.UnknownFailure, await service.Disconnect(false));
+            Assert.Equal(ISecureEdgeService.ConnectionState.Connected, service.GetConnectionState());
+
+            var config = settings.Config;
+            config.IsInstalled = false;
+            settings.Config = config;
+            service = new SecureEdgeService(settings);
+            Assert.Same(ISecureEdgeService.Result.UnknownFailure, await service.Connect(false));
+            Assert.Equal(ISecureEdgeService.ConnectionState.Disconnected, service.GetConnectionState());
+            Assert.Contains("Unknown exception on connect", TestEnvironment.TrayLog());
         }
 
         /// <summary>

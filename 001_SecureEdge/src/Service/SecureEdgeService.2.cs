@@ -361,6 +361,7 @@ namespace SecureEdge.Service
                 catch(Exception e)
                 {
                     Log.Error($"Unknown exception on connect {e.Message}");
+                    result = ISecureEdgeService.Result.UnknownFailure;
                 }
                 finally
                 {
@@ -385,8 +386,17 @@ namespace SecureEdge.Service
             {
                 Log.Verbose("SecureEdgeService.Disconnect Setting disconnecting states");
                 SetConfigConnectionState(ISecureEdgeService.ConnectionState.Disconnecting, silent);
-                var replyMsg = await SendMessageToServiceAndGetReply(RequestMessageOperation.Disconnect);
-                Log.Information($"Service sent {replyMsg} status message when attempting to disconnect");
+                try
+                {
+                    var replyMsg = await SendMessageToServiceAndGetReply(RequestMessageOperation.Disconnect);
+                    Log.Information($"Service sent {replyMsg} status message when attempting to disconnect");
+                    result = resultFromServiceStatusString(replyMsg);
+                }
+                catch(Exception e)
+                {
+                    Log.Error($"Unknown exception on disconnect {e.Message}");
+                    result = ISecureEdgeService.Result.UnknownFailure;
+                }
                 var connectionState = result == ISecureEdgeService.Result.Success ? ISecureEdgeService.ConnectionState.Disconnected : ISecureEdgeService.ConnectionState.Connected;
                 Log.Verbose($"SecureEdgeService.Disconnect Finalizing connecting state: {connectionState}");
                 SetConfigConnectionState(connectionState, silent, disconnectResult: result);
