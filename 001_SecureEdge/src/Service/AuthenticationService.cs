@@ -103,6 +103,7 @@ namespace SecureEdge.Service
             if (authenticationTaskSource != null)
             {
                 FinalizingAuthentication?.Invoke(this, null);
+                var taskSource = authenticationTaskSource;
                 try
                 {
                     Log.Information("Processing authentication response");
@@ -112,7 +113,7 @@ namespace SecureEdge.Service
                     var result = await CreateOidcClient()
                         .ProcessResponseAsync(args.Uri, authorizeState, CreateOidClientExtraOptions(),
                             cancellationTokenSource.Token);
-                    authenticationTaskSource.SetResult(result);
+                    taskSource.TrySetResult(result);
                 }
                 catch (System.OperationCanceledException)
                 {
@@ -121,7 +122,7 @@ namespace SecureEdge.Service
                 catch (Exception e)
                 {
                     Log.Error(e, "Authentication failed while processing response");
-                    authenticationTaskSource.SetException(e);
+                    taskSource.TrySetException(e);
                 }
                 finally
                 {
