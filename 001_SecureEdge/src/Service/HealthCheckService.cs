@@ -235,7 +235,7 @@ namespace SecureEdge.Service
 
             try
             {
-                var cancellationTokenSource = new CancellationTokenSource(settingsService.RemoteHealthCheckTimeout * 1000);
+                using var cancellationTokenSource = new CancellationTokenSource(settingsService.RemoteHealthCheckTimeout * 1000);
                 var result = await dnsLookupClient.QueryAsync("google.com", QueryType.A, QueryClass.IN, cancellationTokenSource.Token);
 
                 if (result.HasError)

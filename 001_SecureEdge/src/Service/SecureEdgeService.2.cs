@@ -460,7 +460,7 @@ namespace SecureEdge.Service
 
         private async Task<string> SendMessageToServiceAndGetReply(RequestMessageOperation operation)
         {
-            var client = new NamedPipeClientStream(ServicePipeName);
+            using var client = new NamedPipeClientStream(ServicePipeName);
 
             var messageToSend = new ClientRequestMessage
             {
@@ -474,7 +474,7 @@ namespace SecureEdge.Service
             var bf = new BinaryFormatter();
             bf.Serialize(client, messageToSend);
             client.Flush();
-            var streamReader = new StreamReader(client);
+            using var streamReader = new StreamReader(client);
             var replyMsgString = streamReader.ReadLine();
             return replyMsgString ?? "";
         }
