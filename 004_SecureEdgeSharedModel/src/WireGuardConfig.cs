@@ -61,7 +61,7 @@ namespace SecureEdgeShared.Model
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(this.Interface, this.Name, this.OrgCode, this.Peers);
+            return HashCode.Combine(this.Interface, this.Name, this.OrgCode, this.Peers?.Aggregate(0, (hash, peer) => HashCode.Combine(hash, peer)));
         }
 
         /// <summary>

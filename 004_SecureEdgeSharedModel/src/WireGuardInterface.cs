@@ -56,7 +56,8 @@ namespace SecureEdgeShared.Model
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(this.Addresses, this.DnsServers, this.DnsSearchDomain, this.Mtu);
+            return HashCode.Combine(this.Addresses?.Aggregate(0, (hash, address) => HashCode.Combine(hash, address)),
+                this.DnsServers?.Aggregate(0, (hash, server) => HashCode.Combine(hash, server)), this.DnsSearchDomain, this.Mtu);
         }
 
 

@@ -58,7 +58,7 @@ namespace SecureEdgeShared.Model
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(this.AllowedIps, Endpoint, this.PersistentKeepalive, this.PresharedKey, this.PublicKey);
+            return HashCode.Combine(this.AllowedIps?.Aggregate(0, (hash, address) => HashCode.Combine(hash, address)), Endpoint, this.PersistentKeepalive, this.PresharedKey, this.PublicKey);
         }
 
         public String ToWgQuickConfig()

@@ -50,6 +50,7 @@ namespace SecureEdge.Tests
             same.IsInstalled = true;
 
             Assert.True(config == same);
+            Assert.Equal(config.GetHashCode(), same.GetHashCode());
             Assert.True(config != Config(Peer("Qg=="), Peer("QQ==")));
             same.Interface.Addresses[1].Mask = 31;
             Assert.False(config.Equals(same));
