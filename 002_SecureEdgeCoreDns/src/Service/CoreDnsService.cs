@@ -135,10 +135,12 @@ namespace SecureEdgeCoreDns.Service
                         UseShellExecute = false,
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
-                    var proc = new Process() { StartInfo = flushProcessStartInfo };
-                    proc.Start();
-                    proc.WaitForExit();
-                    eventLog.WriteEntry("DNS flush process finished: " + proc.ExitCode);
+                    using (var proc = new Process() { StartInfo = flushProcessStartInfo })
+                    {
+                        proc.Start();
+                        proc.WaitForExit();
+                        eventLog.WriteEntry("DNS flush process finished: " + proc.ExitCode);
+                    }
                 }
                 catch (Exception ex)
                 {
