@@ -67,6 +67,8 @@ namespace SecureEdge.Tests
 
             Assert.Same(ISecureEdgeService.Result.UnknownFailure, await service.Disconnect(false));
             Assert.Equal(ISecureEdgeService.ConnectionState.Connected, service.GetConnectionState());
+            await service.PerformServiceCheckIn();
+            Assert.Equal(ISecureEdgeService.ConnectionState.Connected, service.GetConnectionState());
 
             var config = settings.Config;
             config.IsInstalled = false;

@@ -304,7 +304,16 @@ namespace SecureEdge.Service
 
         public async Task PerformServiceCheckIn()
         {
-            var resultString = await SendMessageToServiceAndGetReply(RequestMessageOperation.IsConnected);
+            string resultString;
+            try
+            {
+                resultString = await SendMessageToServiceAndGetReply(RequestMessageOperation.IsConnected);
+            }
+            catch (Exception e)
+            {
+                Log.Error($"Encountered an unknown error while checking in with the service {e.Message}");
+                return;
+            }
             var receivedConnectionState = resultFromServiceStatusString(resultString) == ISecureEdgeService.Result.Success ? ISecureEdgeService.ConnectionState.Connected : ISecureEdgeService.ConnectionState.Disconnected;
             if (connectionState == ISecureEdgeService.ConnectionState.Connected && receivedConnectionState == ISecureEdgeService.ConnectionState.Disconnected)
             {
@@ -417,9 +426,17 @@ namespace SecureEdge.Service
             if (result == ISecureEdgeService.Result.Success)
             {
                 Log.Verbose("SecureEdgeService.Update Setting update states");
-                var replyMsg = await SendMessageToServiceAndGetReply(RequestMessageOperation.Update);
-                Log.Information($"Service sent {replyMsg} status message when attempting to update");
-                result = resultFromServiceStatusString(replyMsg);
+                try
+                {
+                    var replyMsg = await SendMessageToServiceAndGetReply(RequestMessageOperation.Update);
+                    Log.Information($"Service sent {replyMsg} status message when attempting to update");
+                    result = resultFromServiceStatusString(replyMsg);
+                }
+                catch(Exception e)
+                {
+                    Log.Error($"Unknown exception on update {e.Message}");
+                    result = ISecureEdgeService.Result.UnknownFailure;
+                }
             }
             else
             {
