@@ -163,7 +163,7 @@ namespace SecureEdge.Tests
         {
             // tests/SecureEdge.Tests/bin/<configuration>/<framework>/
             var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
-            var folder = Path.Combine(TestEnvironment.RepositoryRoot, "003_SecureEdgeService", "bin", configuration, "net48");
+            var folder = Path.Combine(TestEnvironment.RepositoryRoot, "SecureEdgeService", "bin", configuration, "net48");
             var socket = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + PipeName);
             var lockFile = Path.Combine(TestEnvironment.Folder, "JalleRia.lock");
             File.Delete(socket);

@@ -103,8 +103,8 @@ namespace SecureEdgeService.Tests
         }
 
         [Theory]
-        [InlineData(typeof(WireGuardService), "005_SecureEdgeWireGuard", "tunnel")]
-        [InlineData(typeof(CoreDnsService), "002_SecureEdgeCoreDns", "coredns")]
+        [InlineData(typeof(WireGuardService), "SecureEdgeWireGuard", "tunnel")]
+        [InlineData(typeof(CoreDnsService), "SecureEdgeCoreDns", "coredns")]
         public void EachServiceProgramHandsItsConfigFileToItsNativeHost(Type service, string folder, string host)
         {
             var unused = eventLog.Value; // sets MONO_EVENTLOG_TYPE, which the program inherits
