@@ -385,8 +385,7 @@ namespace SecureEdge.ViewModel
             }
             // Reset waiting on success
             else if (args.State == HealthCheckState.Healthy &&
-                waitingForReconnectHealthCheck &&
-                waitingForReconnectHealthCheck == true)
+                waitingForReconnectHealthCheck)
             {
                 waitingForReconnectHealthCheck = false;
             }
@@ -400,8 +399,8 @@ namespace SecureEdge.ViewModel
                 Log.Verbose($"{nameof(TaskbarIconViewModel)}.ConnectionStateChanged Event is not silent");
                 if (args.ConnectResult != null)
                 {
-                    var connectRes = (ISecureEdgeService.Result)args.ConnectResult;
-                    var configName = (string)args.ConfigName;
+                    var connectRes = args.ConnectResult;
+                    var configName = args.ConfigName;
                     if (connectRes == ISecureEdgeService.Result.Success)
                     {
                         systemTrayNotifier.ShowNotification(
@@ -428,8 +427,8 @@ namespace SecureEdge.ViewModel
                 }
                 else if (args.DisconnectResult != null)
                 {
-                    var disconnectRes = (ISecureEdgeService.Result)args.DisconnectResult;
-                    var configName = (string)args.ConfigName;
+                    var disconnectRes = args.DisconnectResult;
+                    var configName = args.ConfigName;
                     if (args.DisconnectResult == ISecureEdgeService.Result.Success)
                     {
                         systemTrayNotifier.ShowNotification(
