@@ -147,7 +147,7 @@ namespace SecureEdgeService.Service
                                         var response = await centralControllerService.Disconnect(communicationMessage.Config, communicationMessage.WireGuardPrivateKey);
                                         if (response.MessageType == ResponseMessageType.Connected)
                                         {
-                                            var updateConnectResult = await centralControllerService.Connect(communicationMessage.Config, communicationMessage.WireGuardPrivateKey); ;
+                                            var updateConnectResult = await centralControllerService.Connect(communicationMessage.Config, communicationMessage.WireGuardPrivateKey);
                                             SendMessageViaNamedPipe(updateConnectResult);
                                         }
                                         else
