@@ -79,7 +79,6 @@ namespace SecureEdgeCoreDns.Service
                     var corednsConfig = CreateCoreDnsConfig(concentratorIp, config.Interface.Addresses[0], config.Interface.DnsServers);
                     File.WriteAllText(configFilePath, corednsConfig);
 
-                    var displayName = CoreDNSServiceDisplayName;
                     var binaryPathName = string.Format("\"{0}\" \"{1}\"", serviceCaller, configFilePath);
                     var depends = "Dnscache";
                     var description = "Handles domain based VPN routing for Obvenia Secure Edge";
@@ -88,7 +87,7 @@ namespace SecureEdgeCoreDns.Service
                                 AccessControlSections.Owner | AccessControlSections.Group);
                     fileSecurity.SetOwner(new NTAccount(Environment.UserName));
 
-                    exception = await serviceManagerService.AddService(binaryPathName, CoreDNSServiceName, displayName, depends, description);
+                    exception = await serviceManagerService.AddService(binaryPathName, CoreDNSServiceName, CoreDNSServiceDisplayName, depends, description);
                     if (exception != null && File.Exists(configFilePath))
                     {
                         eventLog.WriteEntry($"Exception encountered while adding CoreDNS service, removing config file from disk\n" + exception.ToString(), EventLogEntryType.Error);

@@ -106,9 +106,7 @@ namespace SecureEdgeWireGuard.Service
             return await Task.Run(async () =>
             {
                 var serviceName = ServiceNamePrefix + configOrgCode;
-                var result = await serviceManagerService.StartServiceIfNeeded(serviceName);
-
-                return result;
+                return await serviceManagerService.StartServiceIfNeeded(serviceName);
             });
         }
     }
