@@ -20,9 +20,9 @@ namespace SecureEdgeShared.Model
 
         public override bool Equals(Object obj)
         {
-            WireGuardInterface address = obj as WireGuardInterface;
+            WireGuardInterface wireGuardInterface = obj as WireGuardInterface;
 
-            return address != null && this.Equals(address);
+            return wireGuardInterface != null && this.Equals(wireGuardInterface);
         }
 
         public bool Equals(WireGuardInterface interfaze)
