@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SecureEdge.Tests
 {
-    /// <summary>The tray app's account jobs, through SecureEdgeService and SettingsService, against the concentrator stand-in.</summary>
+    /// <summary>The tray app's associate, pair, check-in, reject, rekey and log-out flows, through SecureEdgeService and SettingsService, against the concentrator stand-in.</summary>
     public class ConcentratorTests
     {
         private readonly SettingsService settings = TestEnvironment.NewSettings();
