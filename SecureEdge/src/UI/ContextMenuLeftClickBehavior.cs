@@ -11,21 +11,21 @@ namespace SecureEdge.UI
         protected override void OnAttached()
         {
             base.OnAttached();
-            AssociatedObject.Loaded += OnWindowLoaded;
-            AssociatedObject.Unloaded += OnWindowUnloaded;
+            AssociatedObject.Loaded += OnLoaded;
+            AssociatedObject.Unloaded += OnUnloaded;
         }
 
-        private void OnWindowLoaded(object sender, RoutedEventArgs args)
+        private void OnLoaded(object sender, RoutedEventArgs args)
         {
-            AssociatedObject.Click += OnMouseLeftButtonUp;
+            AssociatedObject.Click += OnClick;
         }
 
-        private void OnWindowUnloaded(object sender, RoutedEventArgs args)
+        private void OnUnloaded(object sender, RoutedEventArgs args)
         {
-            AssociatedObject.Click -= OnMouseLeftButtonUp;
+            AssociatedObject.Click -= OnClick;
         }
 
-        private static void OnMouseLeftButtonUp(object sender, RoutedEventArgs args)
+        private static void OnClick(object sender, RoutedEventArgs args)
         {
             if (sender is ButtonBase button)
                 if (button is { ContextMenu: { } })
